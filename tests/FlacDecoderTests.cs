@@ -23,5 +23,20 @@ namespace RepoMusicPlayer.Tests
             Assert.Equal((2, 44100, 16), (decoded.Channels, decoded.SampleRate, decoded.BitsPerSample));
             Assert.Equal(expected, decoded.Samples.Select(s => (int)(s * 32768f)).ToArray());
         }
+
+        [Fact]
+        public void SkipsAnId3TagAndThrowsOnWhatIsNotAFlacStream()
+        {
+            var flac = File.ReadAllBytes(Path.Combine("data", "stereo.flac"));
+            // ID3 size 00 00 02 01 is 257 bytes in syncsafe form.
+            var tagged = new byte[] { (byte)'I', (byte)'D', (byte)'3', 3, 0, 0, 0, 0, 2, 1 }.Concat(new byte[257]).Concat(flac).ToArray();
+            Assert.Equal(FlacDecoder.Decode(flac).Samples, FlacDecoder.Decode(tagged).Samples);
+
+            var metadataOnly = flac.Take(42).ToArray();
+            metadataOnly[4] |= 0x80;   // STREAMINFO as the last block, with nothing after it
+            Assert.Equal("文件太小", Assert.Throws<InvalidOperationException>(() => FlacDecoder.Decode(flac.Take(7).ToArray())).Message);
+            Assert.Equal("不是 FLAC 文件", Assert.Throws<InvalidOperationException>(() => FlacDecoder.Decode(tagged.Skip(1).ToArray())).Message);
+            Assert.Equal("没有音频帧", Assert.Throws<InvalidOperationException>(() => FlacDecoder.Decode(metadataOnly)).Message);
+        }
     }
 }
