@@ -129,7 +129,8 @@ namespace RepoMusicPlayer
 			CancelLoad();
 			if (Cfg.Shuffle.Value)
 			{
-				int next = _index;
+				// With one track there is nothing else to pick, and _index may still be −1 after a reload.
+				int next = _tracks.Count > 1 ? _index : 0;
 				if (_tracks.Count > 1)
 					while (next == _index) next = UnityEngine.Random.Range(0, _tracks.Count);
 				_index = next;

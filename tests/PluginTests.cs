@@ -58,6 +58,15 @@ namespace RepoMusicPlayer.Tests
         }
 
         [Fact]
+        public void ShuffleWithOneTrackPlaysIt()
+        {
+            using var host = new Host(null, ("a.wav", Long));
+            MusicPlayerPlugin.Cfg.Shuffle.Value = true;
+            host.Press(KeyCode.F9, "[GUI] ♪ a");
+            host.Press(KeyCode.F5, "[GUI] ♪ a");
+        }
+
+        [Fact]
         public void PauseStartsThenPausesAndResumes()
         {
             using var host = new Host(null, ThreeTracks);
