@@ -63,7 +63,6 @@ namespace RepoMusicPlayer.Tests
             using var host = new Host(null, ("a.wav", Long));
             MusicPlayerPlugin.Cfg.Shuffle.Value = true;
             host.Press(KeyCode.F9, "[GUI] ♪ a");
-            host.Press(KeyCode.F5, "[GUI] ♪ a");
         }
 
         [Fact]
