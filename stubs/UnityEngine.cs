@@ -27,12 +27,15 @@ namespace UnityEngine
         public static void Frame(params KeyCode[] pressed)
         {
             Input.Pressed = pressed;
-            foreach (var component in Objects.ToArray().SelectMany(o => o.Components.ToArray())) component.Send("Update");
-            foreach (var behaviour in Objects.ToArray().SelectMany(o => o.Components.OfType<MonoBehaviour>().ToArray())) behaviour.StepCoroutines();
-            foreach (var component in Objects.ToArray().SelectMany(o => o.Components.ToArray())) component.Send("OnGUI");
+            foreach (var component in Components()) component.Send("Update");
+            foreach (var behaviour in Components().OfType<MonoBehaviour>()) behaviour.StepCoroutines();
+            foreach (var component in Components()) component.Send("OnGUI");
             GUI.EndFrame();
             Input.Pressed = new KeyCode[0];
         }
+
+        // A snapshot, so that what a message adds or destroys takes effect from the next pass.
+        private static Component[] Components() => Objects.SelectMany(o => o.Components).ToArray();
     }
 
     public class Object
