@@ -167,7 +167,7 @@ internal static class FlacDecoder {
 		ApplyChannelDecorrelation(channelAssignment, subframes, blockSize);
 
 		// 32bit 及以下的整数统一按 ±1 归一化成 float；不做量化（给的本身就是整数 PCM 样本）。
-		float scale = 1f / (1 << (frameBits - 1));
+		float scale = 1f / (1L << (frameBits - 1));
 		for (int channel = 0; channel < subframeChannels; channel++) {
 			var block = new float[blockSize];
 			var ints  = subframes[channel];

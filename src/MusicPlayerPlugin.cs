@@ -324,9 +324,12 @@ namespace RepoMusicPlayer
 
 		private void Play(AudioClip clip, string track)
 		{
-			// The previous clip is stopped before the new one is swapped in.
+			// The previous clip is stopped before the new one is swapped in, then destroyed so its
+			// samples are freed.
+			var previous = _source.clip;
 			_source.Stop();
 			_source.clip   = clip;
+			if (previous != null) Destroy(previous);
 			_source.volume = Mathf.Clamp01(Cfg.Volume.Value);
 			_source.Play();
 			VoiceBroadcast.Start(clip);

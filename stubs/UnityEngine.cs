@@ -41,10 +41,17 @@ namespace UnityEngine
     public class Object
     {
         public string name { get; set; } = string.Empty;
+        private bool _destroyed;
 
-        // Destroying a GameObject calls OnDestroy on its components and takes it out of the frames.
+        // A destroyed object tests false, as a missing one does.
+        public static implicit operator bool(Object obj) => obj != null && !obj._destroyed;
+
+        // Destroying a clip lets go of its samples; destroying a GameObject calls OnDestroy on its
+        // components and takes it out of the frames.
         public static void Destroy(Object obj)
         {
+            obj._destroyed = true;
+            if (obj is AudioClip clip) clip.Release();
             if (!(obj is GameObject gameObject) || !Engine.Objects.Remove(gameObject)) return;
             foreach (var component in gameObject.Components) component.Send("OnDestroy");
         }
@@ -196,6 +203,8 @@ namespace UnityEngine
             Array.Copy(data, 0, _data, start, Math.Min(data.Length, _data.Length - start));
             return true;
         }
+
+        internal void Release() => _data = null;
     }
 
     public enum AudioType { MPEG, OGGVORBIS, WAV }

@@ -96,8 +96,10 @@ namespace RepoMusicPlayer.Tests
             using var server = Host.Serve(Long, out var root);
             using var host = new Host($"a.wav\n{root}b.wav\n{root}missing.wav\nbad.wav\n", ("a.wav", Long), ("bad.wav", new byte[] { 1, 2, 3 }));
             host.Press(KeyCode.F9, "[GUI] ♪ a");
-            Assert.Equal((1, 8000, 20f), (host.Recorder.AudioClip.channels, host.Recorder.AudioClip.frequency, host.Recorder.AudioClip.length));
+            var first = host.Recorder.AudioClip;
+            Assert.Equal((1, 8000, 20f), (first.channels, first.frequency, first.length));
             host.Press(KeyCode.F9, $"[GUI] ♪ {root}b.wav");
+            Assert.False(first);   // destroyed once the next track plays
             host.Press(KeyCode.F9, "[GUI] 加载失败：HTTP/1.1 404");
             host.Press(KeyCode.F9, "[GUI] 无法解码该音频");
         }
