@@ -88,7 +88,7 @@ internal static class FlacDecoder {
 		// At least 32 bits must remain for a frame header to begin; trailing padding shorter than
 		// that just ends the loop.
 		while (reader.RemainingBits > 32) {
-			if (!TryDecodeFrame(reader, ref channels, chunks, bitsPerSample, sampleRate)) break;
+			if (!TryDecodeFrame(reader, channels, chunks, bitsPerSample, sampleRate)) break;
 			frameCount++;
 			// The block just appended to channel 0 belongs to the frame decoded now, so this adds
 			// that frame's samples across all channels.
@@ -118,7 +118,7 @@ internal static class FlacDecoder {
 	}
 
 	// 解一帧；不同步或遇到保留值就返回 false，外层循环随即结束。
-	private static bool TryDecodeFrame(BitReader reader, ref int channels, List<float[]>[] chunks, int bitsPerSample, int streamSampleRate) {
+	private static bool TryDecodeFrame(BitReader reader, int channels, List<float[]>[] chunks, int bitsPerSample, int streamSampleRate) {
 		// 帧头以 14 bit 同步码 11111111111110 开头。
 		int sync = reader.ReadBits(14);
 		// There is no search for the next sync code; the first mismatch ends decoding and keeps
@@ -152,13 +152,13 @@ internal static class FlacDecoder {
 
 		var subframes = new int[subframeChannels][];
 		for (int channel = 0; channel < subframeChannels; channel++) {
-			int extraBit = frameBits;
+			int subframeBits = frameBits;
 			// A side channel is the difference of two n-bit samples and needs n+1 bits to hold its
 			// range.
-			if (channelAssignment == 8 && channel == 1) extraBit += 1;        // 左/侧：侧声道子帧位深 +1
-			if (channelAssignment == 9 && channel == 0) extraBit += 1;        // 侧/右：侧声道子帧位深 +1
-			if (channelAssignment == 10 && channel == 1) extraBit += 1;       // 中/侧：侧声道子帧位深 +1
-			subframes[channel] = DecodeSubframe(reader, blockSize, extraBit);
+			if (channelAssignment == 8 && channel == 1) subframeBits += 1;        // 左/侧：侧声道子帧位深 +1
+			if (channelAssignment == 9 && channel == 0) subframeBits += 1;        // 侧/右：侧声道子帧位深 +1
+			if (channelAssignment == 10 && channel == 1) subframeBits += 1;       // 中/侧：侧声道子帧位深 +1
+			subframes[channel] = DecodeSubframe(reader, blockSize, subframeBits);
 			if (subframes[channel] == null) return false;
 		}
 		reader.AlignToByte();
