@@ -10,7 +10,7 @@ namespace RepoMusicPlayer {
 // 元数据只读 STREAMINFO，其余块跳过；帧头 CRC-8 和帧末 CRC-16 都不校验。
 internal static class FlacDecoder {
 	// 与调用方灌 AudioClip 前的上限一致：解出的样本总数（帧数 × 声道数）超过它就不再继续解。
-	private const long MaxTotalSamples = 60_000_000L;
+	internal const long MaxTotalSamples = 60_000_000L;
 
 	/// <summary>
 	/// Samples are interleaved frame by frame, so their length is FrameCount-independent: samples

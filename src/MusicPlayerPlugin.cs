@@ -307,7 +307,7 @@ namespace RepoMusicPlayer
 			int frames = decoded.Samples.Length / decoded.Channels;
 			if (frames <= 0) { Toast("FLAC 没有音频帧"); yield break; }
 			// The same 60,000,000-sample limit as the decoder, which is 240 MB of 4-byte floats.
-			if ((long)frames * decoded.Channels > 60_000_000L)
+			if (frames * decoded.Channels > FlacDecoder.MaxTotalSamples)
 			{
 				// ~240MB 的 float 样本，继续往下灌 AudioClip 大概率直接把游戏顶到 OOM。
 				Toast("FLAC 文件过大，已跳过");
